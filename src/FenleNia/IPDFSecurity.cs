@@ -1,0 +1,7 @@
+namespace FenleNia
+{
+    public interface IPDFSecurity
+    {
+        void AddPassword(string sourceFile, string password);
+    }
+}
