@@ -14,9 +14,9 @@ namespace PDFSecurity.Tests
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        string MakePdf(string name = "plain.pdf")
+        string MakePdf()
         {
-            string file = Path.Combine(dir, name);
+            string file = Path.Combine(dir, "plain.pdf");
             using (var stream = new FileStream(file, FileMode.Create))
             {
                 var document = new Document();
